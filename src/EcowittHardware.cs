@@ -132,8 +132,8 @@ namespace BriviLia
                 _lastValueUpdateUtc.Clear();
                 _lastError = string.Empty;
                 _pressureSeen = false;
-                // The busy flag is cleared as well, so the next connection can start fetching.
-                Interlocked.Exchange(ref _fetchInProgress, 0);
+                // The busy flag stays with a fetch still running, which clears it when it returns,
+                // so a fetch for the next connection cannot overlap it.
             }
         }
 
@@ -211,9 +211,9 @@ namespace BriviLia
 
             Task.Run(() =>
             {
+                EcowittClient client = null;
                 try
                 {
-                    EcowittClient client;
                     lock (_sync)
                     {
                         if (_connectionCount <= 0 || _client == null)
@@ -228,8 +228,8 @@ namespace BriviLia
                     lock (_sync)
                     {
                         // If the last connection was released during the fetch, the result is
-                        // thrown away so it cannot refill the cleared state.
-                        if (_connectionCount <= 0)
+                        // thrown away so it cannot refill the cleared state or a later connection.
+                        if (_connectionCount <= 0 || _client != client)
                             return;
                         StoreSnapshotLocked(snapshot);
                         _lastError = string.Empty;
@@ -241,7 +241,8 @@ namespace BriviLia
                     // the error text changes.
                     lock (_sync)
                     {
-                        _lastError = ex.Message;
+                        if (_client == client)
+                            _lastError = ex.Message;
                     }
                 }
                 finally

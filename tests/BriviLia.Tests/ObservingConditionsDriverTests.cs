@@ -123,6 +123,28 @@ namespace BriviLia.Tests
         }
 
         [Fact]
+        public void Reconnect_IgnoresTheFetchLeftPendingByTheLastRelease()
+        {
+            var driver = NewDriver();
+            driver.Connected = true;
+            _gateway.DelayMilliseconds = 1500;
+            driver.Refresh();
+            WaitUntil(() => _gateway.RequestCount == 2);
+            driver.Connected = false;
+
+            using (var next = new TestGateway(Response.Replace("68.0", "50.0")))
+            {
+                SaveSettings(next.Address, TemperatureHumiditySource.Outdoors);
+                driver.Connected = true;
+                driver.Refresh();
+                Thread.Sleep(2000);
+
+                Assert.Equal(1, next.RequestCount);
+                Assert.Equal(10.0, driver.Temperature, 6);
+            }
+        }
+
+        [Fact]
         public void TimeSinceLastUpdate_ChecksTheName()
         {
             var driver = NewDriver();

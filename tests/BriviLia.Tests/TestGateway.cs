@@ -27,6 +27,8 @@ namespace BriviLia.Tests
 
         public string Response { get; set; }
 
+        public int DelayMilliseconds { get; set; }
+
         public int RequestCount => Volatile.Read(ref _requestCount);
 
         public static int FreePort()
@@ -57,6 +59,7 @@ namespace BriviLia.Tests
             }
 
             Interlocked.Increment(ref _requestCount);
+            Thread.Sleep(DelayMilliseconds);
             byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/get_livedata_info" ? Response : "{}");
             context.Response.ContentType = "application/json";
             context.Response.OutputStream.Write(body, 0, body.Length);
