@@ -46,9 +46,9 @@ namespace BriviLia
         /// </summary>
         public TemperatureHumiditySource TempHumiditySource { get; set; }
 
-        public int PollIntervalSeconds { get; set; } = 10;
+        public int PollIntervalSeconds { get; set; } = DefaultPollInterval;
 
-        public int HttpTimeoutMilliseconds { get; set; } = 5000;
+        public int HttpTimeoutMilliseconds { get; set; } = DefaultHttpTimeoutMilliseconds;
 
         /// <summary>
         /// Loads settings from the ASCOM Profile.
@@ -66,13 +66,13 @@ namespace BriviLia
                 return new DriverSettings
                 {
                     GatewayAddress = profile.GetValue(
-                        "ASCOM.BradeVan.ObservingConditions",
+                        DriverConstants.DriverId,
                         GatewayAddressKey,
                         string.Empty,
                         DefaultGatewayAddress),
                     PollIntervalSeconds = ParseInt(
                         profile.GetValue(
-                            "ASCOM.BradeVan.ObservingConditions",
+                            DriverConstants.DriverId,
                             PollIntervalKey,
                             string.Empty,
                             DefaultPollInterval.ToString(CultureInfo.InvariantCulture)),
@@ -81,7 +81,7 @@ namespace BriviLia
                         MaximumPollInterval),
                     HttpTimeoutMilliseconds = ParseInt(
                         profile.GetValue(
-                            "ASCOM.BradeVan.ObservingConditions",
+                            DriverConstants.DriverId,
                             HttpTimeoutKey,
                             string.Empty,
                             DefaultHttpTimeoutMilliseconds.ToString(CultureInfo.InvariantCulture)),
@@ -90,7 +90,7 @@ namespace BriviLia
                         MaximumHttpTimeoutMilliseconds),
                     TempHumiditySource = (ParseTemperatureHumiditySource(
                         profile.GetValue(
-                            "ASCOM.BradeVan.ObservingConditions",
+                            DriverConstants.DriverId,
                             TemperatureHumiditySourceKey,
                             string.Empty,
                             DefaultTempHumiditySource)))
@@ -117,19 +117,19 @@ namespace BriviLia
                 profile.DeviceType = "ObservingConditions";
 
                 profile.WriteValue(
-                    "ASCOM.BradeVan.ObservingConditions",
+                    DriverConstants.DriverId,
                     GatewayAddressKey,
                     GatewayAddress ?? string.Empty,
                     string.Empty);
 
                 profile.WriteValue(
-                    "ASCOM.BradeVan.ObservingConditions",
+                    DriverConstants.DriverId,
                     PollIntervalKey,
                     PollIntervalSeconds.ToString(CultureInfo.InvariantCulture),
                     string.Empty);
 
                 profile.WriteValue(
-                    "ASCOM.BradeVan.ObservingConditions",
+                    DriverConstants.DriverId,
                     HttpTimeoutKey,
                     HttpTimeoutMilliseconds.ToString(CultureInfo.InvariantCulture),
                     string.Empty);
@@ -137,7 +137,7 @@ namespace BriviLia
                 // Stored as the enum member name, which ParseTemperatureHumiditySource reads back
                 // without regard to case.
                 profile.WriteValue(
-                    "ASCOM.BradeVan.ObservingConditions",
+                    DriverConstants.DriverId,
                     TemperatureHumiditySourceKey,
                     TempHumiditySource.ToString(),
                     string.Empty);

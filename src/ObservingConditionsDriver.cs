@@ -11,8 +11,8 @@ using ASCOM.Utilities;
 namespace BriviLia
 {
     [ComVisible(true)]
-    [Guid("5E7C6D0D-2532-4F2E-90B7-912F4FF1C012")]
-    [ProgId("ASCOM.BradeVan.ObservingConditions")]
+    [Guid(DriverConstants.ClassId)]
+    [ProgId(DriverConstants.DriverId)]
     [ClassInterface(ClassInterfaceType.None)]
     [ComDefaultInterface(typeof(IObservingConditionsV2))]
     public sealed class ObservingConditionsDriver : IObservingConditionsV2
@@ -87,7 +87,7 @@ namespace BriviLia
             get
             {
                 EnsureConnected();
-                return "Ecowitt GW2000/3000 weather conditions via LAN gateway";
+                return DriverConstants.DriverDescription;
             }
         }
 
@@ -96,9 +96,9 @@ namespace BriviLia
             "ASCOM ObservingConditions V2 local-server driver." + Environment.NewLine +
             "Reads Ecowitt /get_livedata_info over the LAN HTTP API.";
 
-        public string DriverVersion => "1.0";
+        public string DriverVersion => DriverConstants.DriverVersion;
 
-        public short InterfaceVersion => 2;
+        public short InterfaceVersion => DriverConstants.InterfaceVersion;
 
         /// <summary>
         /// Reports the shared gateway state rather than this instance's own flag, so it can read

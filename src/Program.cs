@@ -127,7 +127,7 @@ namespace BriviLia
         {
             // This CLSID must stay identical to the one ComRegistrar writes under LocalServer32,
             // otherwise COM starts the process but never finds the class object.
-            Guid clsid = new Guid("5E7C6D0D-2532-4F2E-90B7-912F4FF1C012");
+            Guid clsid = new Guid(DriverConstants.ClassId);
             // The factory is held in a static field so it stays reachable while COM holds the
             // registration.
             _classFactory = new DriverClassFactory();
@@ -381,7 +381,7 @@ namespace BriviLia
         {
             string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
-            string clsid = "{" + "5E7C6D0D-2532-4F2E-90B7-912F4FF1C012".ToUpperInvariant() + "}";
+            string clsid = "{" + DriverConstants.ClassId.ToUpperInvariant() + "}";
             // The path is quoted because it may contain spaces; "/comserver" matches no register
             // command in Main, so it starts the server.
             string localServerCommand = "\"" + exePath + "\" /comserver";
@@ -395,10 +395,10 @@ namespace BriviLia
 
                 // The device is registered in the Profile only when absent, so running register
                 // again keeps the stored settings.
-                if (!profile.IsRegistered("ASCOM.BradeVan.ObservingConditions"))
+                if (!profile.IsRegistered(DriverConstants.DriverId))
                 {
                     profile.Register(
-                        "ASCOM.BradeVan.ObservingConditions",
+                        DriverConstants.DriverId,
                         "APT Ecowitt driver");
                 }
             }
@@ -406,7 +406,7 @@ namespace BriviLia
 
         public static void Unregister()
         {
-            string clsid = "{" + "5E7C6D0D-2532-4F2E-90B7-912F4FF1C012".ToUpperInvariant() + "}";
+            string clsid = "{" + DriverConstants.ClassId.ToUpperInvariant() + "}";
 
             DeleteComRegistration(RegistryView.Registry64, clsid);
             DeleteComRegistration(RegistryView.Registry32, clsid);
@@ -414,7 +414,7 @@ namespace BriviLia
             using (ASCOM.Utilities.Profile profile = new ASCOM.Utilities.Profile())
             {
                 profile.DeviceType = "ObservingConditions";
-                profile.Unregister("ASCOM.BradeVan.ObservingConditions");
+                profile.Unregister(DriverConstants.DriverId);
             }
         }
 
@@ -423,7 +423,7 @@ namespace BriviLia
             using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
             using (RegistryKey classes = hklm.CreateSubKey(@"SOFTWARE\Classes"))
             {
-                using (RegistryKey progIdKey = classes.CreateSubKey("ASCOM.BradeVan.ObservingConditions"))
+                using (RegistryKey progIdKey = classes.CreateSubKey(DriverConstants.DriverId))
                 {
                     progIdKey.SetValue("", "APT Ecowitt driver", RegistryValueKind.String);
 
@@ -444,7 +444,7 @@ namespace BriviLia
 
                     using (RegistryKey progId = classKey.CreateSubKey("ProgID"))
                     {
-                        progId.SetValue("", "ASCOM.BradeVan.ObservingConditions", RegistryValueKind.String);
+                        progId.SetValue("", DriverConstants.DriverId, RegistryValueKind.String);
                     }
                 }
             }
@@ -466,7 +466,7 @@ namespace BriviLia
 
                 try
                 {
-                    classes.DeleteSubKeyTree("ASCOM.BradeVan.ObservingConditions", false);
+                    classes.DeleteSubKeyTree(DriverConstants.DriverId, false);
                 }
                 catch
                 {
