@@ -1,9 +1,5 @@
 using System;
 using System.Globalization;
-using System.Linq;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Security.Principal;
 using ASCOM.Utilities;
 
 namespace BriviLia
@@ -88,13 +84,12 @@ namespace BriviLia
                         DefaultHttpTimeoutMilliseconds,
                         MinimumHttpTimeoutMilliseconds,
                         MaximumHttpTimeoutMilliseconds),
-                    TempHumiditySource = (ParseTemperatureHumiditySource(
+                    TempHumiditySource = ParseTemperatureHumiditySource(
                         profile.GetValue(
                             DriverConstants.DriverId,
                             TemperatureHumiditySourceKey,
                             string.Empty,
-                            DefaultTempHumiditySource)))
-
+                            DefaultTempHumiditySource))
                 };
             }
         }

@@ -43,7 +43,8 @@ namespace BriviLia
 
         public WeatherSnapshot GetLiveData()
         {
-            var json = DownloadString(_baseUrl + "/get_livedata_info?");            return ParseLiveData(json, _temperatureHumiditySource);
+            var json = DownloadString(_baseUrl + "/get_livedata_info?");
+            return ParseLiveData(json, _temperatureHumiditySource);
         }
 
         private string DownloadString(string url)
@@ -201,13 +202,11 @@ namespace BriviLia
                 object idObject;
                 if (obj == null || !TryGetValueIgnoreCase(obj, "id", out idObject)) continue;
 
-                int id;
                 // The ID may arrive as a JSON number or a string, so it is turned into text before
                 // parsing.
                 var parsedId = ParseId(Convert.ToString(idObject, CultureInfo.InvariantCulture));
                 if (!parsedId.HasValue) continue;
-                id = parsedId.Value;
-                if (id != requestedId) continue;
+                if (parsedId.Value != requestedId) continue;
 
                 object valueObject;
                 // The first entry with a matching ID ends the search. If that entry has no

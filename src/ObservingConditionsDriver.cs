@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ASCOM;
 using ASCOM.DeviceInterface;
-using ASCOM.Utilities;
 
 namespace BriviLia
 {

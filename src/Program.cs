@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Security.Principal;
 using Microsoft.Win32;
@@ -22,11 +21,11 @@ namespace BriviLia
         {
             // Only the first argument is read as the command, so "/silent" must come after it, and
             // a command given in second place is ignored and the server starts.
-            string command = (args.FirstOrDefault() ?? string.Empty);
+            string command = args.FirstOrDefault() ?? string.Empty;
             // The silent switch is honoured in any position and suppresses both the success and
             // the error message boxes, which lets an installer run these commands without
             // interaction.
-            bool silent= args.Any(item =>
+            bool silent = args.Any(item =>
                 string.Equals(item, "/silent", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(item, "-silent", StringComparison.OrdinalIgnoreCase));
 

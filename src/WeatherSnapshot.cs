@@ -1,8 +1,5 @@
 using System;
 using System.Globalization;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Security.Principal;
 
 namespace BriviLia
 {
