@@ -38,7 +38,7 @@ namespace BriviLia
         public string GatewayAddress { get; set; } = string.Empty;
 
         /// <summary>
-        /// Left as the enum's default member, which is not necessarily Outdoors, the Load default.
+        /// Left as the enum's default member, Outdoors, which is also the Load default.
         /// </summary>
         public TemperatureHumiditySource TempHumiditySource { get; set; }
 
