@@ -227,9 +227,10 @@ namespace BriviLia
 
                     lock (_sync)
                     {
-                        // If the last connection was released during the fetch, the result is
-                        // thrown away so it cannot refill the cleared state or a later connection.
-                        if (_connectionCount <= 0 || _client != client)
+                        // If the last connection was released during the fetch, _client is no
+                        // longer this fetch's client, and the result is thrown away so it cannot
+                        // refill the cleared state or a later connection.
+                        if (_client != client)
                             return;
                         StoreSnapshotLocked(snapshot);
                         _lastError = string.Empty;
